@@ -11,7 +11,7 @@ namespace ZenvaVex.My
     [GeneratedCode("MyTemplate", "8.0.0.0")]
     internal class MyApplication : ConsoleApplicationBase
     {
-        public MyApplication() : base(AuthenticationMode.Windows)
+        public MyApplication() : base()
         {
         }
     }
