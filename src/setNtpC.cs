@@ -17,6 +17,7 @@ namespace ZenvaVex
         {
             string strNTPServer = Interaction.Command();
             byte[] reqBuff = new byte[48], recvBuff = new byte[51];
+            Socket skt = null;
             try
             {
                 if (strNTPServer.Length == 0)
@@ -25,7 +26,7 @@ namespace ZenvaVex
                 }
                 IPAddress ipHostEntry = Dns.Resolve(strNTPServer).AddressList[0];
                 IPEndPoint ipEndPoint = new IPEndPoint(ipHostEntry, 123);
-                Socket skt = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                skt = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 skt.Connect(ipEndPoint);
                 if (!skt.Connected)
                 {
@@ -44,6 +45,8 @@ namespace ZenvaVex
                 // check can match them.
                 Buffer.BlockCopy(reqStamp, 0, reqBuff, 40, reqStamp.Length);
                 skt.Send(reqBuff);
+                // A lost request or reply ends in a SocketException after 5 seconds, not a hang.
+                skt.ReceiveTimeout = 5000;
                 int recvLen = skt.Receive(recvBuff);
                 // A reply counts only if it is at least a full 48-byte header and its mode field
                 // is 4, meaning it comes from a server.
@@ -90,6 +93,7 @@ namespace ZenvaVex
             }
             catch (Exception)
             {
+                skt?.Close();
                 Console.Write("NTP サーバーへの接続に失敗しました。");
             }
         }

@@ -17,8 +17,8 @@ namespace ZenvaVex.Tests
         private static readonly string Exe = Path.GetFullPath(Path.Combine(
             AppContext.BaseDirectory, "..", "..", "..", "..", "src", "bin", "Debug", "net48", "setNtpC.exe"));
 
-        // Starts the program, hands its request to makeReply and sends the result back; returns
-        // the request and everything the program printed.
+        // Starts the program, hands its request to makeReply and sends the result back, if any;
+        // returns the request and everything the program printed.
         private static (byte[] Request, string Output) Run(Func<byte[], byte[]> makeReply)
         {
             using var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 123));
@@ -39,7 +39,11 @@ namespace ZenvaVex.Tests
             {
                 var client = new IPEndPoint(IPAddress.Any, 0);
                 byte[] request = server.Receive(ref client);
-                server.Send(makeReply(request), client);
+                byte[] reply = makeReply(request);
+                if (reply != null)
+                {
+                    server.Send(reply, client);
+                }
                 Assert.True(program.WaitForExit(30000), "setNtpC did not exit");
                 Assert.True(output.Wait(30000), "setNtpC's output did not end");
                 return (request, output.Result);
@@ -83,6 +87,15 @@ namespace ZenvaVex.Tests
         public void InvalidReplyIsRejected(int length, int mode, bool echo)
         {
             var (_, output) = Run(req => Reply(req, length, mode, echo));
+
+            Assert.DoesNotContain(TraceEnter, output);
+            Assert.Contains(Failure, output);
+        }
+
+        [Fact]
+        public void SilentServerIsReportedAsFailure()
+        {
+            var (_, output) = Run(req => null);
 
             Assert.DoesNotContain(TraceEnter, output);
             Assert.Contains(Failure, output);
