@@ -24,8 +24,8 @@ namespace ZenvaVex
                 {
                     strNTPServer = "ntp.nict.jp";
                 }
-                IPAddress ipHostEntry = Dns.Resolve(strNTPServer).AddressList[0];
-                IPEndPoint ipEndPoint = new IPEndPoint(ipHostEntry, 123);
+                IPAddress ipAddress = Dns.Resolve(strNTPServer).AddressList[0];
+                IPEndPoint ipEndPoint = new IPEndPoint(ipAddress, 123);
                 skt = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 skt.Connect(ipEndPoint);
                 if (!skt.Connected)
