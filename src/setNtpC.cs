@@ -69,7 +69,7 @@ namespace ZenvaVex
                 decimal[] lon = new decimal[5];
                 // The server's transmit seconds since 1900 are read from bytes 40–43 in big-endian
                 // order. The fraction is ignored.
-                lon[1] = (decimal)(Convert.ToDouble(recvBuff[40]) * Math.Pow(256, 3) + Convert.ToDouble(recvBuff[41]) * Math.Pow(256, 2) + Convert.ToDouble(recvBuff[42]) * 256 + Convert.ToDouble(recvBuff[43]));
+                lon[1] = (decimal)(recvBuff[40] * Math.Pow(256, 3) + recvBuff[41] * Math.Pow(256, 2) + recvBuff[42] * 256 + recvBuff[43]);
                 // This splits the value into days, hours, minutes and seconds. For example,
                 // 3,900,000,000 gives 45138 days and a remainder of 76,800 seconds, which is
                 // 21:20:00.
